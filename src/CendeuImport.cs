@@ -103,7 +103,7 @@ namespace AfipInscripciones
                             
 
                             try {
-                                WebRequest request = WebRequest.Create("https://www.padron-consulta.example/consulta-del-orto?cuit=" + cuit);
+                                WebRequest request = WebRequest.Create(System.Configuration.ConfigurationSettings.AppSettings.Get("PadronURL") + cuit);
                                 WebResponse response = request.GetResponse();
                                 Console.WriteLine(((HttpWebResponse)response).StatusDescription);
                                 Stream dataStream = response.GetResponseStream();

@@ -119,7 +119,7 @@ namespace elvonor
             var builder = Builders<BsonDocument>.Filter;
             var filter = builder.Eq("fec_inf", "201901");
 
-            string DB_URL = "mongodb://203.0.113.10:27017";
+            string DB_URL = ConfigurationManager.AppSettings.Get("DB_URL");
             MongoClient dbClient = new MongoClient(DB_URL);
 
             IMongoDatabase dBase = dbClient.GetDatabase("syronia");

@@ -210,7 +210,7 @@ namespace BrataNor
                 filepevio = rdr["path_previo"].ToString();
                 GEDO = System.Convert.ToInt64(rdr["doc_id"].ToString());
                 
-                myurlprevia = "https://backend.example/url-pdf" + "?variable1=" + GEDO.ToString() + "&variable2=" + filepevio;
+                myurlprevia = ConfigurationSettings.AppSettings.Get("URL_PDF") + "?variable1=" + GEDO.ToString() + "&variable2=" + filepevio;
                 string mytext = "";
                 req = WebRequest.Create(myurlprevia);
                 try
