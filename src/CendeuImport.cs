@@ -118,7 +118,7 @@ namespace AfipInscripciones
                                     string fechanac = responseFromServer.Substring(posFnac, 10);
                                     int posFdef = responseFromServer.IndexOf("fechaFallecimiento") + 23;
                                     string fechadef = responseFromServer.Substring(posFdef, 10);
-                                    int posClave = responseFromServer.IndexOf("claveInactivaAsociada") + 20;
+                                    int posClave = responseFromServer.IndexOf("claveInactivaAsociada") + 26;
                                     string claveInactasoc = responseFromServer.Substring(posClave, 10);
                                     
 
