@@ -126,7 +126,7 @@ namespace elvonor
             IMongoCollection<BsonDocument> rcollection = dBase.GetCollection<BsonDocument>("cendeu");
 
             var builder2 = new FilterDefinitionBuilder<BsonDocument>();
-            var filter2 = builder2.Empty;
+            var filter2 = qPeriodo_Arg == "" ? builder2.Empty : qCUIT_Arg == "" ? builder2.Eq("fec_inf", qPeriodo_Arg) : builder2.Eq("fec_inf", qPeriodo_Arg) & builder2.Eq("iden", qCUIT_Arg);
 
             var sort2 = new SortDefinitionBuilder<BsonDocument>();
             bool es = sort2.Equals("iden:-1");

@@ -3,8 +3,11 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
 using System.Threading;
+using MongoDB.Bson;
+using MongoDB.Driver;
 using Npgsql;
 using Xunit;
 
@@ -60,11 +63,11 @@ public class JobTests : IClassFixture<StandInsFixture>
         return new NpgsqlCommand(sql, connection).ExecuteScalar();
     }
 
-    // Runs the program until the query answers true (or a minute passes), then stops it if it still runs.
-    static void RunUntil(string project, string done, params string[] args)
+    // Runs the program until the work is seen done (or a minute passes), then stops it if it still runs.
+    static void RunUntil(string project, Func<bool> done, params string[] args)
     {
         using var process = StandInsFixture.Start(project, args);
-        for (int i = 0; i < 300 && !(bool)Query(done) && !process.HasExited; i++) Thread.Sleep(200);
+        for (int i = 0; i < 300 && !done() && !process.HasExited; i++) Thread.Sleep(200);
         if (!process.HasExited) process.Kill(true);
     }
 
@@ -74,10 +77,45 @@ public class JobTests : IClassFixture<StandInsFixture>
         Query("DELETE FROM afip_batch_control; DELETE FROM afip_batch_nocturno; "
             + "INSERT INTO afip_batch_nocturno (idtaken, cuit) VALUES ('1', '20111111112'), ('1', '20999999990')");
 
-        RunUntil("src/AfipInscripciones/AfipInscripciones", "SELECT count(*) = 0 FROM afip_batch_nocturno WHERE ierror IS NULL");
+        RunUntil("src/AfipInscripciones/AfipInscripciones", () => (bool)Query("SELECT count(*) = 0 FROM afip_batch_nocturno WHERE ierror IS NULL"));
 
         Assert.Equal("1941-03-08|2019-11-23|2011111112", Query("SELECT fechanac || '|' || fechadef || '|' || claveasoc FROM afip_batch_control WHERE cuit = '20111111112'"));
         Assert.Equal(0, Query("SELECT ierror FROM afip_batch_nocturno WHERE cuit = '20111111112'"));
         Assert.Equal(1, Query("SELECT ierror FROM afip_batch_nocturno WHERE cuit = '20999999990'"));
+    }
+
+    static BsonDocument Cendeu(string iden, string fec_inf, string dia_atraso)
+    {
+        var record = new BsonDocument();
+        foreach (var field in ("codigo_ent tipo actividad situacion prestamos particip garotor o_cptos garprefa garprefb singarpref cgarprefa "
+            + "cgarprefb sincgarpre previ deuda_cubr proc_jud refinanc rec_oblig sit_juridi irre_dispt vigente dbf_filename").Split(' '))
+            record[field] = "1";
+        record["iden"] = iden;
+        record["fec_inf"] = fec_inf;
+        record["dia_atraso"] = dia_atraso;
+        return record;
+    }
+
+    [Fact]
+    public void CendeuMovesWholeRecordsFromMongoToSqlByPeriod()
+    {
+        var mongo = new MongoClient("mongodb://127.0.0.1:27017").GetDatabase("syronia").GetCollection<BsonDocument>("cendeu");
+        mongo.DeleteMany(FilterDefinition<BsonDocument>.Empty);
+        Query("DELETE FROM cendeu");
+        var lacking = Cendeu("20333333334", "201901", "5");
+        lacking.Remove("vigente");
+        mongo.InsertMany(new[] { Cendeu("20111111112", "201901", ""), Cendeu("20222222223", "201902", "30"), lacking });
+        string InMongo() => string.Join(",", mongo.Find(FilterDefinition<BsonDocument>.Empty).ToList().Select(d => d["iden"].AsString).OrderBy(i => i));
+
+        RunUntil("src/Cendeu/Cendeu", () => InMongo() == "20333333334");
+
+        Assert.Equal("20111111112:0,20222222223:30", Query("SELECT string_agg(iden || ':' || dia_atraso, ',' ORDER BY iden) FROM cendeu"));
+        Assert.Equal("20333333334", InMongo());
+
+        mongo.InsertMany(new[] { Cendeu("20444444445", "201901", "1"), Cendeu("20555555556", "201902", "1") });
+        RunUntil("src/Cendeu/Cendeu", () => InMongo() == "20333333334,20444444445", "201902");
+
+        Assert.Equal("20111111112,20222222223,20555555556", Query("SELECT string_agg(iden, ',' ORDER BY iden) FROM cendeu"));
+        Assert.Equal("20333333334,20444444445", InMongo());
     }
 }
