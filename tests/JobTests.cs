@@ -9,6 +9,10 @@ using System.Threading;
 using MongoDB.Bson;
 using MongoDB.Driver;
 using Npgsql;
+using UglyToad.PdfPig.Content;
+using UglyToad.PdfPig.Core;
+using UglyToad.PdfPig.Fonts.Standard14Fonts;
+using UglyToad.PdfPig.Writer;
 using Xunit;
 
 public class StandInsFixture : IDisposable
@@ -117,5 +121,23 @@ public class JobTests : IClassFixture<StandInsFixture>
 
         Assert.Equal("20111111112,20222222223,20555555556", Query("SELECT string_agg(iden, ',' ORDER BY iden) FROM cendeu"));
         Assert.Equal("20333333334,20444444445", InMongo());
+    }
+
+    [Fact]
+    public void DevPdfMergeStoresTheCuitsOfEachServedDocument()
+    {
+        var builder = new PdfDocumentBuilder();
+        var font = builder.AddStandard14Font(Standard14Font.Helvetica);
+        var page = builder.AddPage(PageSize.A4);
+        page.AddText("CUIT 20111111112", 12, new PdfPoint(50, 700), font);
+        page.AddText("Titular 27-33333333-4", 12, new PdfPoint(50, 680), font);
+        page.AddText("Conyuge 27333333334", 12, new PdfPoint(50, 660), font);
+        File.WriteAllBytes(Path.Combine(StandInsFixture.Documents, "doc1.pdf"), builder.Build());
+        Query("DELETE FROM imperium_pdf; INSERT INTO imperium_pdf (doc_id, path_previo) VALUES (1, 'doc1.pdf'), (2, 'falta.pdf')");
+
+        RunUntil("src/DevPDFMerge/DevPDFMerge", () => false);
+
+        Assert.Equal("1:0,20111111112,27333333334,0|2:88,0", Query("SELECT string_agg(doc_id || ':' || listacuit, '|' ORDER BY doc_id) FROM imperium_pdf"));
+        Assert.Equal(0L, Query("SELECT count(*) FROM imperium_pdf_extract_cuit()"));
     }
 }
