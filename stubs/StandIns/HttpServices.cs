@@ -3,6 +3,7 @@
 //   /url-pdf?variable2=PATH  the URL at which it serves <folder>/PATH, or SIN ARCHIVO when the folder lacks it
 //   /archivos/PATH           that file
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -30,7 +31,7 @@ static class HttpServices
         }) { IsBackground = true }.Start();
     }
 
-    static void Answer(HttpListenerContext context, System.Collections.Generic.Dictionary<string, string[]> persons, string folder)
+    static void Answer(HttpListenerContext context, Dictionary<string, string[]> persons, string folder)
     {
         var request = context.Request;
         string path = Uri.UnescapeDataString(request.Url.AbsolutePath);

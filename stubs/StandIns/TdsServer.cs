@@ -69,7 +69,7 @@ static class TdsServer
     static void Send(Stream stream, byte[] data)
     {
         byte packet = 1;
-        for (int offset = 0; offset < data.Length || offset == 0; offset += 7992, packet++)
+        for (int offset = 0; ; offset += 7992, packet++)
         {
             int size = Math.Min(7992, data.Length - offset);
             bool last = offset + size >= data.Length;
