@@ -117,19 +117,22 @@ static class TdsServer
                 int length = r.ReadByte();
                 values.Add(length == 0 ? null : length == 4 ? r.ReadInt32() : (object)r.ReadInt64());
             }
-            else if (type == 0xE7 && r.ReadUInt16() == 0xFFFF)
-            {
-                r.ReadBytes(5);
-                var text = new MemoryStream();
-                bool isNull = r.ReadUInt64() == ulong.MaxValue;
-                for (int chunk; !isNull && (chunk = r.ReadInt32()) != 0;) text.Write(r.ReadBytes(chunk));
-                values.Add(isNull ? null : Encoding.Unicode.GetString(text.ToArray()));
-            }
             else if (type == 0xE7)
             {
+                bool max = r.ReadUInt16() == 0xFFFF;
                 r.ReadBytes(5);
-                int length = r.ReadUInt16();
-                values.Add(length == 0xFFFF ? null : Encoding.Unicode.GetString(r.ReadBytes(length)));
+                if (max)
+                {
+                    var text = new MemoryStream();
+                    bool isNull = r.ReadUInt64() == ulong.MaxValue;
+                    for (int chunk; !isNull && (chunk = r.ReadInt32()) != 0;) text.Write(r.ReadBytes(chunk));
+                    values.Add(isNull ? null : Encoding.Unicode.GetString(text.ToArray()));
+                }
+                else
+                {
+                    int length = r.ReadUInt16();
+                    values.Add(length == 0xFFFF ? null : Encoding.Unicode.GetString(r.ReadBytes(length)));
+                }
             }
             else throw new NotSupportedException("TDS type " + type);
         }
@@ -154,8 +157,7 @@ static class TdsServer
                 {
                     w.Write(new byte[] { 0, 0, 0, 0, 0, 0, 0xE7, 0x40, 0x1F });
                     w.Write(Collation);
-                    w.Write((byte)reader.GetName(i).Length);
-                    w.Write(Encoding.Unicode.GetBytes(reader.GetName(i)));
+                    WriteName(w, reader.GetName(i));
                 }
                 while (reader.Read())
                 {
@@ -178,10 +180,8 @@ static class TdsServer
             error.Write(new byte[] { 1, 16 });
             error.Write((ushort)e.Message.Length);
             error.Write(Encoding.Unicode.GetBytes(e.Message));
-            error.Write((byte)7);
-            error.Write(Encoding.Unicode.GetBytes("FakeSQL"));
-            error.Write((byte)procedure.Length);
-            error.Write(Encoding.Unicode.GetBytes(procedure));
+            WriteName(error, "FakeSQL");
+            WriteName(error, procedure);
             error.Write(1);
             var body = ((MemoryStream)error.BaseStream).ToArray();
             w.Write((byte)0xAA);
@@ -194,5 +194,12 @@ static class TdsServer
         w.Write((ushort)0xE0);
         w.Write(rows);
         return output.ToArray();
+    }
+
+    // A name as TDS writes it: 1-byte character count, then UTF-16.
+    static void WriteName(BinaryWriter w, string name)
+    {
+        w.Write((byte)name.Length);
+        w.Write(Encoding.Unicode.GetBytes(name));
     }
 }
