@@ -72,14 +72,8 @@ namespace AfipInscripciones
                         SqlDataReader dr = null;
 
 
-                        SqlConnection sqlConnectionConsulta = null;
-                        SqlConnection sqlConnectionInform = null;
-
-                        sqlConnectionConsulta = null;
-                        sqlConnectionInform = null;
-
-                        sqlConnectionConsulta = new SqlConnection(vdo3_DSN);
-                        sqlConnectionInform = new SqlConnection(vdo3_DSN);
+                        using SqlConnection sqlConnectionConsulta = new SqlConnection(vdo3_DSN);
+                        using SqlConnection sqlConnectionInform = new SqlConnection(vdo3_DSN);
                         SqlCommand sqlCommand2 = null;
                         sqlCommand2 = new SqlCommand();
                         sqlConnectionConsulta.Open();
@@ -115,11 +109,11 @@ namespace AfipInscripciones
                                 if (responseFromServer != ""&& !responseFromServer.ToUpper().Contains("FAILURE"))
                                 {
                                     int posFnac = responseFromServer.IndexOf("fechaNacimiento") + 20;
-                                    string fechanac = responseFromServer.Substring(posFnac, 10);
+                                    string fechanac = posFnac < 20 ? "" : responseFromServer.Substring(posFnac, 10);
                                     int posFdef = responseFromServer.IndexOf("fechaFallecimiento") + 23;
-                                    string fechadef = responseFromServer.Substring(posFdef, 10);
+                                    string fechadef = posFdef < 23 ? "" : responseFromServer.Substring(posFdef, 10);
                                     int posClave = responseFromServer.IndexOf("claveInactivaAsociada") + 26;
-                                    string claveInactasoc = responseFromServer.Substring(posClave, 10);
+                                    string claveInactasoc = posClave < 26 ? "" : responseFromServer.Substring(posClave, 10);
                                     
 
                                     SqlCommand sqlCommand_controlupd = null;

@@ -115,6 +115,7 @@ namespace elvonor
 
             Guid qid;
             int qContador = 0;
+            int qBorrados = 1;
 
             var builder = Builders<BsonDocument>.Filter;
             var filter = builder.Eq("fec_inf", "201901");
@@ -130,10 +131,11 @@ namespace elvonor
 
             var sort2 = new SortDefinitionBuilder<BsonDocument>();
             bool es = sort2.Equals("iden:-1");
-            while (1 == 1)
+            while (qBorrados > 0)
             {
 
                 qContador = 0;
+                qBorrados = 0;
                 using (var cursor = rcollection.Find(filter2).Limit(5000).Sort("{iden:-1}").ToCursor())
                 {
 
@@ -189,7 +191,7 @@ namespace elvonor
                                 string qrec_oblig = q_document["rec_oblig"].AsString;
                                 string qsit_juridi = q_document["sit_juridi"].AsString;
                                 string qirre_dispt = q_document["irre_dispt"].AsString;
-                                string qdia_atraso = q_document["dia_atraso"].AsString;
+                                string qdia_atraso = q_document["dias_atraso"].AsString;
                                 string qvigente = q_document["vigente"].AsString;
                                 string qdbf_filename = q_document["dbf_filename"].AsString;
                                 if (qdia_atraso == "")
@@ -198,8 +200,7 @@ namespace elvonor
                                 }
 
 
-                            SqlConnection CnnSQL = null;
-                            CnnSQL = new SqlConnection(qVDO3_DSN);
+                            using SqlConnection CnnSQL = new SqlConnection(qVDO3_DSN);
                             SqlCommand CmdSQL = null;
                             CnnSQL.Open();
 
@@ -262,6 +263,7 @@ namespace elvonor
                                 var filter3 = builder3.Eq("_id", q_document["_id"]);
 
                                 rcollection.DeleteOne(filter3);
+                                qBorrados++;
 
                                 try
                                 {

@@ -4,6 +4,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Threading;
 using MongoDB.Bson;
@@ -67,23 +68,35 @@ public class JobTests : IClassFixture<StandInsFixture>
         return new NpgsqlCommand(sql, connection).ExecuteScalar();
     }
 
-    // Runs the program until the work is seen done (or a minute passes), then stops it if it still runs.
-    static void RunUntil(string project, Func<bool> done, params string[] args)
+    // Runs the program until the work is seen done (or a minute passes), then stops it if it still runs; true when it ended by itself.
+    static bool RunUntil(string project, Func<bool> done, params string[] args)
     {
         using var process = StandInsFixture.Start(project, args);
         for (int i = 0; i < 300 && !done() && !process.HasExited; i++) Thread.Sleep(200);
-        if (!process.HasExited) process.Kill(true);
+        if (process.HasExited) return true;
+        process.Kill(true);
+        return false;
     }
 
     [Fact]
     public void AfipBatchStoresPadronDataAndMarksEachRow()
     {
         Query("DELETE FROM afip_batch_control; DELETE FROM afip_batch_nocturno; "
-            + "INSERT INTO afip_batch_nocturno (idtaken, cuit) VALUES ('1', '20111111112'), ('1', '20999999990')");
+            + "INSERT INTO afip_batch_nocturno (idtaken, cuit) VALUES ('1', '20111111112'), ('1', '20999999990'), ('1', '27333333334')");
+        int connections = -1;
 
-        RunUntil("src/AfipInscripciones/AfipInscripciones", () => (bool)Query("SELECT count(*) = 0 FROM afip_batch_nocturno WHERE ierror IS NULL"));
+        // Once the batch is done, the program keeps asking for more: its passes must give their SQL connections back.
+        RunUntil("src/AfipInscripciones/AfipInscripciones", () =>
+        {
+            if (!(bool)Query("SELECT count(*) = 0 FROM afip_batch_nocturno WHERE ierror IS NULL")) return false;
+            Thread.Sleep(2000);
+            connections = IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections().Count(c => c.RemoteEndPoint.Port == 1433 && c.State == TcpState.Established);
+            return true;
+        });
 
+        Assert.InRange(connections, 0, 2);
         Assert.Equal("1941-03-08|2019-11-23|2011111112", Query("SELECT fechanac || '|' || fechadef || '|' || claveasoc FROM afip_batch_control WHERE cuit = '20111111112'"));
+        Assert.Equal("1980-05-12||", Query("SELECT fechanac || '|' || fechadef || '|' || claveasoc FROM afip_batch_control WHERE cuit = '27333333334'"));
         Assert.Equal(0, Query("SELECT ierror FROM afip_batch_nocturno WHERE cuit = '20111111112'"));
         Assert.Equal(1, Query("SELECT ierror FROM afip_batch_nocturno WHERE cuit = '20999999990'"));
     }
@@ -96,7 +109,7 @@ public class JobTests : IClassFixture<StandInsFixture>
             record[field] = "1";
         record["iden"] = iden;
         record["fec_inf"] = fec_inf;
-        record["dia_atraso"] = dia_atraso;
+        record["dias_atraso"] = dia_atraso;
         return record;
     }
 
@@ -111,13 +124,13 @@ public class JobTests : IClassFixture<StandInsFixture>
         mongo.InsertMany(new[] { Cendeu("20111111112", "201901", ""), Cendeu("20222222223", "201902", "30"), lacking });
         string InMongo() => string.Join(",", mongo.Find(FilterDefinition<BsonDocument>.Empty).ToList().Select(d => d["iden"].AsString).OrderBy(i => i));
 
-        RunUntil("src/Cendeu/Cendeu", () => InMongo() == "20333333334");
+        Assert.True(RunUntil("src/Cendeu/Cendeu", () => false), "ends once a pass stores nothing");
 
         Assert.Equal("20111111112:0,20222222223:30", Query("SELECT string_agg(iden || ':' || dia_atraso, ',' ORDER BY iden) FROM cendeu"));
         Assert.Equal("20333333334", InMongo());
 
         mongo.InsertMany(new[] { Cendeu("20444444445", "201901", "1"), Cendeu("20555555556", "201902", "1") });
-        RunUntil("src/Cendeu/Cendeu", () => InMongo() == "20333333334,20444444445", "201902");
+        Assert.True(RunUntil("src/Cendeu/Cendeu", () => false, "201902"));
 
         Assert.Equal("20111111112,20222222223,20555555556", Query("SELECT string_agg(iden, ',' ORDER BY iden) FROM cendeu"));
         Assert.Equal("20333333334,20444444445", InMongo());

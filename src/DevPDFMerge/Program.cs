@@ -60,6 +60,7 @@ namespace BrataNor
                         reader = null;
                     }
                     catch (Exception exc) {
+                        iError = 99;
                         f++;
                     }
                 }
@@ -146,7 +147,7 @@ namespace BrataNor
         }
         public static void AddInfo(String Texto, string FileName)
         {
-            FileStream oFileStream = new FileStream(FileName, System.IO.FileMode.Create, FileAccess.Write, FileShare.ReadWrite);
+            FileStream oFileStream = new FileStream(FileName, System.IO.FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
             System.IO.StreamWriter oStreamWriter = new System.IO.StreamWriter(oFileStream);
             oStreamWriter.WriteLine(Texto);
             oStreamWriter.Flush();
@@ -244,9 +245,10 @@ namespace BrataNor
 
                     request.Accept = "text/html,application/xhtml+xml,application/xml;q=0.9,*/*;q=0.8";
                     request.UserAgent = "Mozilla/5.0 (Windows NT 6.1; WOW64; rv:12.0) Gecko/20100101 Firefox/12.0";
+                    request.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
                     try
                     {
-                        HttpWebResponse resp = (HttpWebResponse)request.GetResponse();
+                        using HttpWebResponse resp = (HttpWebResponse)request.GetResponse();
 
                         string myfilepath = LogPath + GEDO.ToString() + ".pdf";
 

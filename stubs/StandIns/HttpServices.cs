@@ -1,10 +1,11 @@
 // Stand-in for the padron service and the document-URL service: HTTP on 127.0.0.1:8080.
 //   /padron?cuit=N           the person of padron.txt in the padron's text layout, or FAILURE when unknown
 //   /url-pdf?variable2=PATH  the URL at which it serves <folder>/PATH, or SIN ARCHIVO when the folder lacks it
-//   /archivos/PATH           that file
+//   /archivos/PATH           that file, gzipped when the request accepts gzip
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Text;
@@ -50,7 +51,16 @@ static class HttpServices
             body = Encoding.UTF8.GetBytes(File.Exists(Path.Combine(folder, file)) ? Url + "archivos/" + file : "SIN ARCHIVO");
         }
         else if (path.StartsWith("/archivos/") && File.Exists(Path.Combine(folder, path.Substring(10))))
+        {
             body = File.ReadAllBytes(Path.Combine(folder, path.Substring(10)));
+            if ((request.Headers["Accept-Encoding"] ?? "").Contains("gzip"))
+            {
+                var gzipped = new MemoryStream();
+                using (var gzip = new GZipStream(gzipped, CompressionLevel.Optimal)) gzip.Write(body);
+                body = gzipped.ToArray();
+                context.Response.AddHeader("Content-Encoding", "gzip");
+            }
+        }
         else
         {
             context.Response.StatusCode = 404;
