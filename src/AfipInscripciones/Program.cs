@@ -54,7 +54,7 @@ namespace AfipInscripciones
                         string vdo3_LogFilePath = (System.Configuration.ConfigurationSettings.AppSettings.Get("LogFilePath"));
                         string vdo3_SourcePath = (System.Configuration.ConfigurationSettings.AppSettings.Get("DBFSourcePath"));
                         string vdo3_DSN = (System.Configuration.ConfigurationSettings.AppSettings.Get("VDO3_DSN"));
-                        string vdo3_SkipItes = (System.Configuration.ConfigurationSettings.AppSettings.Get("VDO3_SkipIt"));
+                        string vdo3_SkipIt = (System.Configuration.ConfigurationSettings.AppSettings.Get("VDO3_SkipIt"));
                         string vdo3_AFIPSourcePath = (System.Configuration.ConfigurationSettings.AppSettings.Get("AFIPSourcePath"));
                         string vdo3_AMXLogFilePath = (System.Configuration.ConfigurationSettings.AppSettings.Get("AMXLogFilePath"));
                         string vdo3_AMXSourcePath = (System.Configuration.ConfigurationSettings.AppSettings.Get("AMXSourcePath"));
@@ -63,7 +63,7 @@ namespace AfipInscripciones
                         string vdo3_ProcessFrom = (System.Configuration.ConfigurationSettings.AppSettings.Get("VDO3_ProcessFrom"));
                         string vdo3_ProcessTo = (System.Configuration.ConfigurationSettings.AppSettings.Get("VDO3_ProcessTo"));
                         string vdo3_AFIPSoloAltas = (System.Configuration.ConfigurationSettings.AppSettings.Get("AFIPSoloAltas"));
-                        string v3_IDTaken = (System.Configuration.ConfigurationSettings.AppSettings.Get("IDTaken"));
+                        string vdo3_IDTaken = (System.Configuration.ConfigurationSettings.AppSettings.Get("IDTaken"));
 
                         string cuit = "";
                         int idreg = 0;
@@ -85,7 +85,7 @@ namespace AfipInscripciones
                         sqlCommand_ALTAS = new SqlCommand("AFIP_GET_BATCH_NOCTURNO_ID");
                         sqlCommand_ALTAS.Connection = sqlConnectionConsulta;
                         sqlCommand_ALTAS.CommandType = CommandType.StoredProcedure;
-                        sqlCommand_ALTAS.Parameters.Add(new SqlParameter("@pIDTaken", v3_IDTaken));
+                        sqlCommand_ALTAS.Parameters.Add(new SqlParameter("@pIDTaken", vdo3_IDTaken));
 
                         reg = 0;
                         dr_ALTAS_BASE = sqlCommand_ALTAS.ExecuteReader();

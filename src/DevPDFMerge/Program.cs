@@ -159,7 +159,7 @@ namespace BrataNor
              // --- PARAMETROS
             int iVDO3_Instance = System.Convert.ToInt16(ConfigurationSettings.AppSettings.Get("VDO3_Instance"));
             string sLogFilePath = ConfigurationSettings.AppSettings.Get("LogFilePath");
-            string DBFLEPath = ConfigurationSettings.AppSettings.Get("DBFSourcePath");
+            string DBFSourcePath = ConfigurationSettings.AppSettings.Get("DBFSourcePath");
             string VDO3_DSN = ConfigurationSettings.AppSettings.Get("VDO3_DSN");
 
       
@@ -170,12 +170,12 @@ namespace BrataNor
             string AMXSourcePath = ConfigurationSettings.AppSettings.Get("AMXSourcePath");
             string AMXTargetCSVPath = ConfigurationSettings.AppSettings.Get("AMXTargetCSVPath");
             string AMXTargetFolderPath = ConfigurationSettings.AppSettings.Get("AMXTargetFolderPath");
-            string wDocumentProceFrom = ConfigurationSettings.AppSettings.Get("VDO3_ProcessFrom");
-            string wDocumentProceTo = ConfigurationSettings.AppSettings.Get("VDO3_ProcessTo");
+            string VDO3_ProcessFrom = ConfigurationSettings.AppSettings.Get("VDO3_ProcessFrom");
+            string VDO3_ProcessTo = ConfigurationSettings.AppSettings.Get("VDO3_ProcessTo");
             string AFIPSoloAltas = ConfigurationSettings.AppSettings.Get("AFIPSoloAltas");
         
         // OBTENGO EL URL REAL CON LOS TOKENIZADORESZ
-            string filepevio = "";
+            string fileprevio = "";
             long GEDO = 0;
             string myurlprevia;
         	AppSettingsReader settingsReader = new AppSettingsReader();
@@ -208,10 +208,10 @@ namespace BrataNor
             WebRequest req;
             while ((rdr.Read()))
             {
-                filepevio = rdr["path_previo"].ToString();
+                fileprevio = rdr["path_previo"].ToString();
                 GEDO = System.Convert.ToInt64(rdr["doc_id"].ToString());
                 
-                myurlprevia = ConfigurationSettings.AppSettings.Get("URL_PDF") + "?variable1=" + GEDO.ToString() + "&variable2=" + filepevio;
+                myurlprevia = ConfigurationSettings.AppSettings.Get("URL_PDF") + "?variable1=" + GEDO.ToString() + "&variable2=" + fileprevio;
                 string mytext = "";
                 req = WebRequest.Create(myurlprevia);
                 try
