@@ -74,8 +74,6 @@ namespace AfipInscripciones
 
                         using SqlConnection sqlConnectionConsulta = new SqlConnection(vdo3_DSN);
                         using SqlConnection sqlConnectionInform = new SqlConnection(vdo3_DSN);
-                        SqlCommand sqlCommand2 = null;
-                        sqlCommand2 = new SqlCommand();
                         sqlConnectionConsulta.Open();
                         sqlConnectionInform.Open();
 

@@ -113,7 +113,6 @@ namespace elvonor
             }
             catch { }
 
-            Guid qid;
             int qContador = 0;
             int qBorrados = 1;
 
@@ -129,8 +128,6 @@ namespace elvonor
             var builder2 = new FilterDefinitionBuilder<BsonDocument>();
             var filter2 = qPeriodo_Arg == "" ? builder2.Empty : qCUIT_Arg == "" ? builder2.Eq("fec_inf", qPeriodo_Arg) : builder2.Eq("fec_inf", qPeriodo_Arg) & builder2.Eq("iden", qCUIT_Arg);
 
-            var sort2 = new SortDefinitionBuilder<BsonDocument>();
-            bool es = sort2.Equals("iden:-1");
             while (qBorrados > 0)
             {
 

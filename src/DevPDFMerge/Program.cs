@@ -53,7 +53,6 @@ namespace BrataNor
                             page = writer.GetImportedPage(reader, i);
                             writer.AddPage(page);
                         }
-                        PRAcroForm form = reader.AcroForm;
                         f++;
                         reader.Close();
                         reader.Dispose();
@@ -180,20 +179,14 @@ namespace BrataNor
             string myurlprevia;
         	AppSettingsReader settingsReader = new AppSettingsReader();
             LogPath = settingsReader.GetValue("LogFilePath", typeof(string)).ToString();
-            string lstcuit = "";
             // OPEN AND CONNECT
             SqlDataReader rdr = null;
             SqlDataReader rdr2 = null;
             SqlConnection conn = null;
             SqlConnection conn2 = null;
             
-            conn = null;
-            conn2 = null;
             conn = new SqlConnection(VDO3_DSN);
             conn2 = new SqlConnection(VDO3_DSN);
-
-            SqlCommand cmd = null;
-            cmd = new SqlCommand();
 
             // Open the connection and execute the reader.
             conn.Open();
@@ -239,7 +232,6 @@ namespace BrataNor
                     HttpWebRequest request = (HttpWebRequest)WebRequest.Create(myurlprevia);
                     request.Method = "GET";
 
-                    UTF8Encoding encoding = new UTF8Encoding();
                     request.Headers.Add(HttpRequestHeader.AcceptLanguage, "en-gb,en;q=0.5");
                     request.Headers.Add(HttpRequestHeader.AcceptEncoding, "gzip, deflate");
 

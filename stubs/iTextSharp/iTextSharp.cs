@@ -27,8 +27,6 @@ namespace iTextSharp.text
 
 namespace iTextSharp.text.pdf
 {
-    public class PRAcroForm { }
-
     public class PdfReader : IDisposable
     {
         public static bool unethicalreading;
@@ -36,7 +34,6 @@ namespace iTextSharp.text.pdf
 
         public PdfReader(string filename) { Pdf = PdfDocument.Open(filename); }
         public int NumberOfPages => Pdf.NumberOfPages;
-        public PRAcroForm AcroForm => new PRAcroForm();
 
         public Rectangle GetPageSizeWithRotation(int index)
         {
