@@ -158,7 +158,7 @@ namespace AfipInscripciones
                             }
                             catch (Exception exp)
                             {
-                                Console.WriteLine(exp.Message.ToString());
+                                Console.WriteLine(exp.Message);
                                 SqlCommand sqlCommand_UPD2 = null;
                                 sqlCommand_UPD2 = new SqlCommand("AFIP_UPD_BATCH_NOCTURNO");
                                 sqlCommand_UPD2.Connection = sqlConnectionInform;
@@ -188,7 +188,7 @@ namespace AfipInscripciones
                 }
                 catch (Exception exp)
                 {
-                    Console.WriteLine(exp.Message.ToString());
+                    Console.WriteLine(exp.Message);
                 }
             }
         }

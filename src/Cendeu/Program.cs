@@ -108,8 +108,8 @@ namespace elvonor
             Console.WriteLine("Parámetro 2 = cuit procesa solo ese cuit");
             try
             {
-                qPeriodo_Arg = args[0].ToString();
-                qCUIT_Arg = args[1].ToString();
+                qPeriodo_Arg = args[0];
+                qCUIT_Arg = args[1];
             }
             catch { }
 

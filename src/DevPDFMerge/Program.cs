@@ -71,7 +71,7 @@ namespace BrataNor
                 writer = null;
             }
             catch (System.Exception exc){
-                System.Console.WriteLine("Error Interno: "+exc.Message.ToString());
+                System.Console.WriteLine("Error Interno: "+exc.Message);
                 iError = 99;
                 AddInfo("Error en PDF Merge -- ERROR: "+ iError.ToString() ,LogPath);
             }
@@ -99,10 +99,10 @@ namespace BrataNor
                                 string textocuit = Regex.Replace(currentText, "[^0-9 \\-\\r\\n]", "");
                                 foreach (Match m in Regex.Matches(textocuit, "[2-3][0347][0-9]{9}"))
                                 {
-                                    Match match = Regex.Match(lstCuit, m.Value.ToString());
+                                    Match match = Regex.Match(lstCuit, m.Value);
                                     if (!match.Success)
                                     {
-                                        lstCuit = lstCuit + "," + m.Value.ToString();
+                                        lstCuit = lstCuit + "," + m.Value;
                                     }
                                 }
 
@@ -110,7 +110,7 @@ namespace BrataNor
 
                                 foreach (Match m in Regex.Matches(textocuit, "[2-3][0347] *\\-{0,1} *[0-9]{8} *\\-{0,1} *[0-9]{1}"))
                                 {
-                                    string textcuit1 = m.Value.ToString().Replace("-", "");
+                                    string textcuit1 = m.Value.Replace("-", "");
                                     textcuit1 = textcuit1.Replace(" ", "");
                                     Match match = Regex.Match(lstCuit,textcuit1);
                                     if (!match.Success)
@@ -293,11 +293,11 @@ namespace BrataNor
             iError = 0;
             try
             {
-                Console.WriteLine("Recibí: " + args[0].ToString());
-                Console.WriteLine("Recibí: " + args[1].ToString());
+                Console.WriteLine("Recibí: " + args[0]);
+                Console.WriteLine("Recibí: " + args[1]);
                 AddInfo("----------------------------------", LogPath);
-                AddInfo("RECIBIMOS PARAM 1: " + args[0].ToString(), LogPath);
-                AddInfo("RECIBIMOS PARAM 2: " + args[1].ToString(), LogPath);
+                AddInfo("RECIBIMOS PARAM 1: " + args[0], LogPath);
+                AddInfo("RECIBIMOS PARAM 2: " + args[1], LogPath);
             }
             catch {
                 Console.WriteLine("Error 1 ");
@@ -324,7 +324,7 @@ namespace BrataNor
             }
 
             string sFile;
-            sFile = settingsReader.GetValue("DocumentsPath", typeof(string)).ToString() + System.IO.Path.GetFileName(args[0].ToString()).ToString();
+            sFile = settingsReader.GetValue("DocumentsPath", typeof(string)).ToString() + System.IO.Path.GetFileName(args[0]);
 
             Console.WriteLine("Archivo Temporal " + sFile);
             AddInfo("GENERAMOS TEMPORAL : " + sFile, LogPath);
@@ -333,7 +333,7 @@ namespace BrataNor
                 LocalPDFMergeFiles(sFile, args);
             }
             catch (System.Exception exc) {
-                Console.WriteLine("Se produjo un error " + exc.Message.ToString() );
+                Console.WriteLine("Se produjo un error " + exc.Message );
                 iError = 9;
                 AddInfo("Error en PDF Merge -- ERROR: " + iError.ToString(), LogPath);
             }
@@ -342,22 +342,22 @@ namespace BrataNor
             {
                 Console.WriteLine("Luego de hacer el PDF " + sFile);
                 AddInfo("FINALIZADO EL PDF : " + sFile, LogPath);
-                AddInfo("INICIO DE COPIADO EL PDF AL NAS : " + args[0].ToString(), LogPath);
+                AddInfo("INICIO DE COPIADO EL PDF AL NAS : " + args[0], LogPath);
                 try
                 {
                 }
                  finally
                 {
-                AddInfo("FIN DE COPIADO EL PDF AL NAS : " + args[0].ToString(), LogPath);
+                AddInfo("FIN DE COPIADO EL PDF AL NAS : " + args[0], LogPath);
                 }
                 try
                 {
                     AddInfo("INICIO DE DELETE DEL TEMPORAL : " + sFile, LogPath);
                     AddInfo("FIN DEL DELETE DEL TEMPORAL : " + sFile, LogPath);
 
-                    AddInfo("INICIO DELETE PARAM 2: " + args[1].ToString(), LogPath);
-                    File.Delete(args[1].ToString());
-                    AddInfo("FIN DE DELETE PARAM 2 : " + args[1].ToString(), LogPath);
+                    AddInfo("INICIO DELETE PARAM 2: " + args[1], LogPath);
+                    File.Delete(args[1]);
+                    AddInfo("FIN DE DELETE PARAM 2 : " + args[1], LogPath);
 
                }
                 catch {
